@@ -46,7 +46,7 @@ namespace IxbeNor
                 if (w.weight3 > most) { bone = w.boneIndex3; most = w.weight3; }
                 if (most > 0f && bone < bind.Length) tips[bone] = Add(tips[bone], bind[bone].MultiplyPoint3x4(vertices[i]), most);
             }
-            for (int b = 0; b < tips.Length; b++) if (tips[b].w > 0f) tips[b] = Add(default, Tip(tips[b]), tips[b].w);
+            for (int b = 0; b < tips.Length; b++) if (tips[b].w > 0f) { var tip = Tip(tips[b]); tips[b] = new Vector4(tip.x, tip.y, tip.z, tips[b].w); }
             Surface.Add(mesh, tips);
             return tips;
         }
