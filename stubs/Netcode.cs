@@ -28,7 +28,6 @@ namespace Unity.Netcode
         ulong lastClientId;
         public bool IsListening => session != null;
         public bool IsServer { get; private set; }
-        public bool IsHost => IsServer;
         public ulong LocalClientId { get; private set; }
         public IReadOnlyList<ulong> ConnectedClientsIds => session?.Select(m => m.LocalClientId).ToList() ?? new List<ulong>();
         public CustomMessagingManager CustomMessagingManager { get; private set; }

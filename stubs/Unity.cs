@@ -118,15 +118,7 @@ namespace UnityEngine
         }
         public Transform transform { get; }
         public int layer { get; set; }
-        public bool activeSelf => self;
         public bool activeInHierarchy => self && transform.p?.gameObject.activeInHierarchy != false;
-        public void SetActive(bool value)
-        {
-            if (value == self) return;
-            bool was = activeInHierarchy;
-            self = value;
-            if (was != activeInHierarchy) Notify(this, value);
-        }
         internal void Attach(Component c) { c.go = this; comps.Add(c); }
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public Component AddComponent(Type type)
@@ -212,8 +204,6 @@ namespace UnityEngine
         public Vector3 localScale { get; set; } = Vector3.one;
         public Transform parent { get => p; set => SetParent(value, true); }
         public Transform root => p ? p.root : this;
-        public int childCount => kids.Count;
-        public Transform GetChild(int index) => kids[index];
         public IEnumerator GetEnumerator() => kids.ToList().GetEnumerator();
         public Matrix4x4 localToWorldMatrix => (p ? p.localToWorldMatrix : Matrix4x4.identity) * Matrix4x4.TRS(localPosition, localRotation, localScale);
         public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
@@ -228,16 +218,12 @@ namespace UnityEngine
             set => localRotation = p ? Quaternion.Inverse(p.rotation) * value : value;
         }
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-        public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
         public Vector3 lossyScale => p ? Vector3.Scale(p.lossyScale, localScale) : localScale;
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;
         public Vector3 TransformPoint(Vector3 point) => localToWorldMatrix.MultiplyPoint3x4(point);
         public Vector3 InverseTransformPoint(Vector3 point) => worldToLocalMatrix.MultiplyPoint3x4(point);
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
-        public Vector3 TransformVector(Vector3 vector) => localToWorldMatrix.MultiplyVector(vector);
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
         public bool IsChildOf(Transform other) { for (Transform t = this; t; t = t.p) if (t == other) return true; return false; }
         public void SetParent(Transform parent, bool worldPositionStays = true)
@@ -266,7 +252,6 @@ namespace UnityEngine
             get => on;
             set { if (on == value) return; on = value; if (awoken && gameObject.activeInHierarchy) Send(this, value ? "OnEnable" : "OnDisable"); }
         }
-        public bool isActiveAndEnabled => on && gameObject.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour
@@ -274,7 +259,6 @@ namespace UnityEngine
         [NonSerialized] internal bool started;
         [NonSerialized] internal readonly List<Coroutine> routines = new List<Coroutine>();
         public Coroutine StartCoroutine(IEnumerator routine) { var c = new Coroutine(routine); routines.Add(c); c.Step(); return c; }
-        public void StopCoroutine(Coroutine routine) { routine.Stop(); routines.Remove(routine); }
         public void StopAllCoroutines() { foreach (Coroutine c in routines) c.Stop(); routines.Clear(); }
     }
 
@@ -314,7 +298,6 @@ namespace UnityEngine
     public class AsyncOperation : YieldInstruction
     {
         public bool isDone { get; internal set; } = true;
-        public float progress => isDone ? 1f : 0f;
     }
 
     public static class Time
@@ -432,7 +415,6 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public Material[] sharedMaterials { get => (Material[])materials.Clone(); set => materials = (Material[])value.Clone(); }
-        public Material sharedMaterial { get => materials.FirstOrDefault(); set => materials = new[] { value }; }
         public void GetPropertyBlock(MaterialPropertyBlock properties) => properties.values = new Dictionary<string, Vector4>(block);
         public void SetPropertyBlock(MaterialPropertyBlock properties) => block = new Dictionary<string, Vector4>(properties?.values ?? new Dictionary<string, Vector4>());
     }
@@ -443,7 +425,6 @@ namespace UnityEngine
         float[] weights = new float[0];
         public Mesh sharedMesh { get; set; }
         public Transform[] bones { get => (Transform[])boneArray.Clone(); set => boneArray = (Transform[])value.Clone(); }
-        public Transform rootBone { get; set; }
         public SkinQuality quality { get; set; }
         public bool updateWhenOffscreen { get; set; }
         public Bounds localBounds { get; set; }
@@ -455,7 +436,6 @@ namespace UnityEngine
     {
         internal Dictionary<HumanBodyBones, string> bones = new Dictionary<HumanBodyBones, string>();
         public bool isHuman => bones.Count > 0;
-        public bool isValid => true;
     }
 
     public class Animator : Behaviour
@@ -503,7 +483,6 @@ namespace UnityEngine
         }
         public int blendShapeCount => shapes.Length;
         public int GetBlendShapeIndex(string name) => Array.IndexOf(shapes, name);
-        public string GetBlendShapeName(int index) => shapes[index];
         internal override Object Copy() { var m = (Mesh)MemberwiseClone(); m.uv = (Vector4[][])uv.Clone(); m.sub = (int[][])sub.Clone(); return m; }
     }
 
@@ -666,17 +645,12 @@ namespace UnityEngine
         public static Vector3 right => new Vector3(1, 0); public static Vector3 left => -right;
         public float sqrMagnitude => x * x + y * y + z * z; public float magnitude => Sqrt(sqrMagnitude);
         public Vector3 normalized => magnitude > 1e-5f ? this / magnitude : zero;
-        public void Normalize() => this = normalized;
         public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
         public static Vector3 Cross(Vector3 a, Vector3 b) => new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
         public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
         public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
         public static float Angle(Vector3 a, Vector3 b) { var d = Sqrt(a.sqrMagnitude * b.sqrMagnitude); return d < 1e-15f ? 0 : Acos(Clamp(Dot(a, b) / d, -1, 1)) * Rad2Deg; }
-        public static float SignedAngle(Vector3 a, Vector3 b, Vector3 axis) => Angle(a, b) * Sign(Dot(axis, Cross(a, b)));
         public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => a + (b - a) * Clamp01(t);
-        public static Vector3 MoveTowards(Vector3 a, Vector3 b, float max) { var d = b - a; var m = d.magnitude; return m <= max || m == 0 ? b : a + d * (max / m); }
-        public static Vector3 Project(Vector3 v, Vector3 n) { var s = n.sqrMagnitude; return s < 1e-15f ? zero : n * (Dot(v, n) / s); }
-        public static Vector3 ProjectOnPlane(Vector3 v, Vector3 n) => v - Project(v, n);
         public static Vector3 Min(Vector3 a, Vector3 b) => new Vector3(Mathf.Min(a.x, b.x), Mathf.Min(a.y, b.y), Mathf.Min(a.z, b.z));
         public static Vector3 Max(Vector3 a, Vector3 b) => new Vector3(Mathf.Max(a.x, b.x), Mathf.Max(a.y, b.y), Mathf.Max(a.z, b.z));
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
@@ -761,9 +735,7 @@ namespace UnityEngine
         public Matrix4x4 inverse => SN.Matrix4x4.Invert(N, out var r) ? M(r) : default;
         public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b) => M(a.N * b.N);
         public Vector3 MultiplyPoint3x4(Vector3 p) => MultiplyVector(p) + new Vector3(m03, m13, m23);
-        public Vector3 MultiplyPoint(Vector3 p) => MultiplyPoint3x4(p) / (m30 * p.x + m31 * p.y + m32 * p.z + m33);
         public Vector3 MultiplyVector(Vector3 v) => new Vector3(m00 * v.x + m01 * v.y + m02 * v.z, m10 * v.x + m11 * v.y + m12 * v.z, m20 * v.x + m21 * v.y + m22 * v.z);
-        public Vector4 GetColumn(int i) => i == 0 ? new Vector4(m00, m10, m20, m30) : i == 1 ? new Vector4(m01, m11, m21, m31) : i == 2 ? new Vector4(m02, m12, m22, m32) : new Vector4(m03, m13, m23, m33);
         public static Matrix4x4 TRS(Vector3 t, Quaternion q, Vector3 s)
         {
             Vector3 a = q * Vector3.right * s.x, b = q * Vector3.up * s.y, c = q * Vector3.forward * s.z;
@@ -773,37 +745,30 @@ namespace UnityEngine
 
     public static class Mathf
     {
-        public const float PI = MathF.PI, Deg2Rad = PI / 180f, Rad2Deg = 180f / PI, Epsilon = float.Epsilon, Infinity = float.PositiveInfinity;
+        public const float PI = MathF.PI, Deg2Rad = PI / 180f, Rad2Deg = 180f / PI;
         public static float Abs(float f) => Math.Abs(f);
         public static float Min(float a, float b) => a < b ? a : b; public static int Min(int a, int b) => a < b ? a : b;
         public static float Max(float a, float b) => a > b ? a : b; public static int Max(int a, int b) => a > b ? a : b;
-        public static float Min(params float[] v) { var r = Infinity; foreach (var f in v) r = Min(r, f); return v.Length > 0 ? r : 0; }
-        public static float Max(params float[] v) { var r = -Infinity; foreach (var f in v) r = Max(r, f); return v.Length > 0 ? r : 0; }
         public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
         public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
         public static float Clamp01(float v) => Clamp(v, 0, 1);
-        public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t); public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
+        public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
         public static float InverseLerp(float a, float b, float v) => a != b ? Clamp01((v - a) / (b - a)) : 0;
         public static float SmoothStep(float from, float to, float t) { t = Clamp01(t); return from + (to - from) * t * t * (3 - 2 * t); }
-        public static float MoveTowards(float a, float b, float max) => Abs(b - a) <= max ? b : a + Sign(b - a) * max;
         public static float Repeat(float t, float length) => Clamp(t - Floor(t / length) * length, 0, length);
-        public static float DeltaAngle(float a, float b) { var d = Repeat(b - a, 360); return d > 180 ? d - 360 : d; }
-        public static bool Approximately(float a, float b) => Abs(b - a) < Max(1e-6f * Max(Abs(a), Abs(b)), Epsilon * 8);
-        public static float Sign(float f) => f >= 0 ? 1 : -1;
-        public static float Exp(float p) => MathF.Exp(p); public static float Pow(float f, float p) => MathF.Pow(f, p); public static float Sqrt(float f) => MathF.Sqrt(f);
-        public static float Sin(float f) => MathF.Sin(f); public static float Cos(float f) => MathF.Cos(f); public static float Tan(float f) => MathF.Tan(f);
-        public static float Asin(float f) => MathF.Asin(f); public static float Acos(float f) => MathF.Acos(f); public static float Atan(float f) => MathF.Atan(f);
+        public static float Exp(float p) => MathF.Exp(p); public static float Sqrt(float f) => MathF.Sqrt(f);
+        public static float Sin(float f) => MathF.Sin(f); public static float Cos(float f) => MathF.Cos(f);
+        public static float Asin(float f) => MathF.Asin(f); public static float Acos(float f) => MathF.Acos(f);
         public static float Atan2(float y, float x) => MathF.Atan2(y, x);
         public static float Round(float f) => MathF.Round(f); public static float Floor(float f) => MathF.Floor(f);
-        public static int RoundToInt(float f) => (int)MathF.Round(f); public static int FloorToInt(float f) => (int)MathF.Floor(f); public static int CeilToInt(float f) => (int)MathF.Ceiling(f);
+        public static int RoundToInt(float f) => (int)MathF.Round(f);
     }
 
     public struct Color
     {
         public float r, g, b, a;
         public Color(float r, float g, float b, float a = 1) { this.r = r; this.g = g; this.b = b; this.a = a; }
-        public static Color white => new Color(1, 1, 1); public static Color black => new Color(0, 0, 0);
-        public float grayscale => 0.299f * r + 0.587f * g + 0.114f * b; public float maxColorComponent => Max(r, Max(g, b));
+        public static Color white => new Color(1, 1, 1);
         public static Color operator *(Color c, float d) => new Color(c.r * d, c.g * d, c.b * d, c.a * d);
         public static bool operator ==(Color x, Color y) => (Vector4)x == (Vector4)y; public static bool operator !=(Color x, Color y) => !(x == y);
         public static implicit operator Vector4(Color c) => new Vector4(c.r, c.g, c.b, c.a); public static implicit operator Color(Vector4 v) => new Color(v.x, v.y, v.z, v.w);
