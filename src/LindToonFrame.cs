@@ -9,30 +9,23 @@ namespace IxbeNor
     public class LindToonFrame : MonoBehaviour
     {
         Renderer[] faces;
-        Transform head, frame;
-        Quaternion headToLook;
+        LindHeadTracking tracking;
         MaterialPropertyBlock block;
 
         void Awake()
         {
             faces = GetComponentsInChildren<Renderer>(true).Where(r => r.name.Contains("_Face")).ToArray();
-            var transforms = GetComponentsInChildren<Transform>(true);
-            frame = transforms.FirstOrDefault(t => t.name == "LindGazeFrame");
-            var animator = GetComponentInChildren<Animator>();
-            head = animator && animator.isHuman ? animator.GetBoneTransform(HumanBodyBones.Head) : null;
-            if (!head) head = transforms.FirstOrDefault(t => t.name == "DEF-spine.006");
-            // Without a LindGazeFrame the look axes are the model's axes as they stood relative to
-            // the head at rest.
-            if (head) headToLook = Quaternion.Inverse(head.rotation) * transform.rotation;
             block = new MaterialPropertyBlock();
         }
 
         void LateUpdate()
         {
-            if (!frame && !head) return;
-            var look = frame ? frame.rotation : head.rotation * headToLook;
-            var forward = look * Vector3.forward;
-            var right = look * Vector3.right;
+            // LindHeadTracking is added after this component, so it is looked up here. Its look
+            // frame comes from the LindGazeFrame or the head bone.
+            if (!tracking) tracking = GetComponent<LindHeadTracking>();
+            if (!tracking || !tracking.Ready) return;
+            var forward = tracking.LookForward;
+            var right = Vector3.Cross(tracking.LookUp, forward);
             foreach (var face in faces)
             {
                 if (!face) continue;
