@@ -142,7 +142,7 @@ namespace IxbeNor {
                                     yield return warm;
                                     if (warm.assetBundle) { Bundle = warm.assetBundle; Rebuilt = true; yield break; }
                                 }
-                            } else Warning = "Model cache conversion did not complete: " + convert.humanReadableResult;
+                            } else if (!convert.success) Warning = "Model cache conversion did not complete: " + convert.humanReadableResult;
                         }
                     }
                 }
