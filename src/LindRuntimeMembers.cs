@@ -78,7 +78,7 @@ namespace IxbeNor
         }
         static Func<object, string, object> BuildCall(Type type, string name)
         {
-            var method = type.GetMethod(name, new[] { typeof(string) });
+            var method = type.GetMethod(name, Flags, null, new[] { typeof(string) }, null);
             // Methods returning void are treated as absent and produce a null call.
             if (method == null || method.ReturnType == typeof(void)) return null;
             var target = Expression.Parameter(typeof(object), "target");

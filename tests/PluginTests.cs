@@ -165,5 +165,13 @@ namespace IxbeNor.Tests
             Assert.Null(LindRuntimeMembers.CallString(list, "Add", "x"));
             Assert.Empty(list);
         }
+
+        class Comms { string FindPlayer(string name) => name; }
+
+        [Fact]
+        public void RuntimeMembersCallPrivateStringMethods()
+        {
+            Assert.Equal("x", LindRuntimeMembers.CallString(new Comms(), "FindPlayer", "x"));
+        }
     }
 }
