@@ -1,10 +1,3 @@
-using BepInEx;
-using HarmonyLib;
-using UnityEngine;
-using Unity.Netcode;
-
-
-
 namespace IxbeNor
 {
     internal sealed class GarneNexValue<T>

@@ -3,7 +3,6 @@ using System.IO;
 using System.Collections;
 using System.Security.Cryptography;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace IxbeNor {
     /// <summary>
