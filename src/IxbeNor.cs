@@ -6,6 +6,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using ModelReplacement;
 using UnityEngine;
@@ -228,7 +229,7 @@ namespace IxbeNor
                     BodyReplacementBase replacement;
                     if (player && player.OwnerClientId == owner && !player.isPlayerDead &&
                         ModelReplacementAPI.GetPlayerModelReplacement(player, out replacement) &&
-                        replacement is LindSecond && ((LindSecond)replacement).LoadedAlternate != value)
+                        replacement is LindSecond second && second.LoadedAlternate != value)
                     {
                         // A reset rebuilds the replacement. Rebuilding reads LindSecond.AssetName
                         // again, which picks up the new outfit. Only suits whose loaded outfit
@@ -254,7 +255,7 @@ namespace IxbeNor
                 // server, which relays the message.
                 if (manager.IsServer)
                 {
-                    ulong[] targets = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where(manager.ConnectedClientsIds, id => id != NetworkManager.ServerClientId));
+                    ulong[] targets = manager.ConnectedClientsIds.Where(id => id != NetworkManager.ServerClientId).ToArray();
                     if (targets.Length > 0)
                     {
                         manager.CustomMessagingManager.SendNamedMessage(Message, targets, writer);
@@ -415,9 +416,9 @@ namespace IxbeNor
         {
             // Only renderers whose name contains "_Face" and whose mesh has blend shapes drive the
             // face.
-            faces = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(
-                System.Linq.Enumerable.Where(GetComponentsInChildren<SkinnedMeshRenderer>(), r => r.sharedMesh && r.name.Contains("_Face") && r.sharedMesh.blendShapeCount > 0),
-                r => new FaceMesh { Renderer = r, Indices = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(ShapeNames, n => ShapeIndex(r.sharedMesh, n))) }));
+            faces = GetComponentsInChildren<SkinnedMeshRenderer>()
+                .Where(r => r.sharedMesh && r.name.Contains("_Face") && r.sharedMesh.blendShapeCount > 0)
+                .Select(r => new FaceMesh { Renderer = r, Indices = ShapeNames.Select(n => ShapeIndex(r.sharedMesh, n)).ToArray() }).ToArray();
             tracking = GetComponent<LindHeadTracking>();
             nextBlink = Time.time + UnityEngine.Random.Range(2f, 5f);
         }
@@ -591,7 +592,7 @@ namespace IxbeNor
                     new HarmonyMethod(typeof(LindTrackingPatch), "AfterUpdate"));
             }
         }
-        private static void BeforeUpdate(UnityEngine.GameObject ___replacement)
+        private static void BeforeUpdate(GameObject ___replacement)
         {
             // Lind models are recognised by the Lind_ prefix that all three asset names share.
             if (___replacement && ___replacement.name.StartsWith("Lind_", StringComparison.Ordinal))
@@ -599,7 +600,7 @@ namespace IxbeNor
                 ___replacement.GetComponent<LindHeadTracking>()?.PrepareForAvatarPose();
             }
         }
-        private static void AfterUpdate(UnityEngine.GameObject ___replacement, UnityEngine.SkinnedMeshRenderer ___playerModelRenderer)
+        private static void AfterUpdate(GameObject ___replacement, SkinnedMeshRenderer ___playerModelRenderer)
         {
             if (!___replacement || !___replacement.name.StartsWith("Lind_", StringComparison.Ordinal))
             {

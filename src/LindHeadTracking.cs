@@ -180,7 +180,7 @@ namespace IxbeNor
             Initialize();
             // Yaw and pitch are measured against the player's body facing, falling back to this
             // object's rotation when there is no player.
-            WorldAimFrame = Player ? (Quaternion?)Player.transform.rotation : null;
+            WorldAimFrame = Player ? Player.transform.rotation : null;
             var frame = WorldAimFrame ?? transform.rotation;
             var fallback = frame * Vector3.forward;
             var resolved = fallback;
